@@ -1,0 +1,101 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using SqlServerStub;
+using Xunit;
+
+namespace objectPool.Tests
+{
+    public class PoolTests
+    {
+        static readonly TdsServer server = new TdsServer(0);
+        static readonly string connStr = "Data Source=127.0.0.1," + server.Port + ";Initial Catalog=AdventureWorks;User ID=sa;Password=<password>";
+        const string Sql = @"SELECT AddressID, AddressLine1, AddressLine2, City, StateProvinceID, PostalCode, rowguid, ModifiedDate FROM Person.Address";
+        readonly DBConn pool = DBConn.Instance;
+
+        public PoolTests()
+        {
+            pool.StrConnStr = connStr;
+        }
+
+        [Fact]
+        public void MainPrintsEveryAddressId()
+        {
+            var output = new StringWriter();
+            Console.SetIn(new StringReader(""));
+            Console.SetOut(output);
+            typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] });
+            Assert.Equal("123", output.ToString());
+            // Main returns its connection with the reader still open: take it out of the pool.
+            pool.BorrowDBConn().Close();
+        }
+
+        [Fact]
+        public void ReturnedConnectionIsBorrowedAgain()
+        {
+            SqlConnection conn = pool.BorrowDBConn();
+            Assert.Equal(ConnectionState.Open, conn.State);
+            using (SqlDataReader reader = new SqlCommand(Sql, conn).ExecuteReader())
+            {
+                Assert.True(reader.Read());
+                Assert.Equal(1, reader[0]);
+            }
+            pool.ReturnDBConn(conn);
+            Assert.Same(conn, pool.BorrowDBConn());
+            pool.ReturnDBConn(conn);
+        }
+
+        [Fact]
+        public void ClosedConnectionIsReplaced()
+        {
+            SqlConnection conn = pool.BorrowDBConn();
+            pool.ReturnDBConn(conn);
+            conn.Close();
+            SqlConnection next = pool.BorrowDBConn();
+            Assert.NotSame(conn, next);
+            Assert.Equal(ConnectionState.Open, next.State);
+            pool.ReturnDBConn(next);
+        }
+
+        [Fact]
+        public void ReturnIgnoresNullAndRefusesTwice()
+        {
+            SqlConnection conn = pool.BorrowDBConn();
+            pool.ReturnDBConn(null);
+            pool.ReturnDBConn(conn);
+            Assert.Throws<ArgumentException>(() => pool.ReturnDBConn(conn));
+        }
+
+        [Fact]
+        public void NewConnectionsUseTheStringSetLater()
+        {
+            SqlConnection held = pool.BorrowDBConn();
+            var stopped = new TdsServer(0);
+            int port = stopped.Port;
+            stopped.Stop();
+            pool.StrConnStr = "Data Source=127.0.0.1," + port + ";Initial Catalog=AdventureWorks;User ID=sa;Password=<password>;Connect Timeout=2";
+            Assert.Throws<SqlException>(() => pool.BorrowDBConn());
+            pool.StrConnStr = connStr;
+            pool.ReturnDBConn(held);
+        }
+
+        [Fact]
+        public void TimerExpiresIdleConnection()
+        {
+            SqlConnection conn = pool.BorrowDBConn();
+            pool.ReturnDBConn(conn);
+            DateTime end = DateTime.Now.AddSeconds(75);
+            while (conn.State != ConnectionState.Closed && DateTime.Now < end)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.Equal(ConnectionState.Closed, conn.State);
+            SqlConnection next = pool.BorrowDBConn();
+            Assert.NotSame(conn, next);
+            pool.ReturnDBConn(next);
+        }
+    }
+}
