@@ -65,13 +65,12 @@ namespace SqlServerStub
                     Stream s = client.GetStream();
                     var head = new byte[8];
                     var message = new MemoryStream();
-                    while (Fill(s, head))
+                    // A client that disconnects ends ReadExactly with EndOfStreamException, an IOException.
+                    while (true)
                     {
+                        s.ReadExactly(head);
                         var body = new byte[(head[2] << 8 | head[3]) - 8];
-                        if (!Fill(s, body))
-                        {
-                            return;
-                        }
+                        s.ReadExactly(body);
                         message.Write(body);
                         if ((head[1] & 1) == 0)
                         {
@@ -188,18 +187,6 @@ namespace SqlServerStub
             w.Write((short)status);
             w.Write((short)command);
             w.Write(rows);
-        }
-
-        static bool Fill(Stream s, byte[] buffer)
-        {
-            for (int n, off = 0; off < buffer.Length; off += n)
-            {
-                if ((n = s.Read(buffer, off, buffer.Length - off)) == 0)
-                {
-                    return false;
-                }
-            }
-            return true;
         }
 
         static void Send(Stream s, byte[] data)
