@@ -12,13 +12,18 @@ namespace objectPool.Tests
     public class PoolTests
     {
         static readonly TdsServer server = new TdsServer(0);
-        static readonly string connStr = "Data Source=127.0.0.1," + server.Port + ";Initial Catalog=AdventureWorks;User ID=sa;Password=<password>";
+        static readonly string connStr = ConnStr(server.Port);
         const string Sql = @"SELECT AddressID, AddressLine1, AddressLine2, City, StateProvinceID, PostalCode, rowguid, ModifiedDate FROM Person.Address";
         readonly DBConn pool = DBConn.Instance;
 
         public PoolTests()
         {
             pool.StrConnStr = connStr;
+        }
+
+        static string ConnStr(int port)
+        {
+            return "Data Source=127.0.0.1," + port + ";Initial Catalog=AdventureWorks;User ID=sa;Password=<password>";
         }
 
         [Fact]
@@ -76,7 +81,7 @@ namespace objectPool.Tests
             var stopped = new TdsServer(0);
             int port = stopped.Port;
             stopped.Stop();
-            pool.StrConnStr = "Data Source=127.0.0.1," + port + ";Initial Catalog=AdventureWorks;User ID=sa;Password=<password>;Connect Timeout=2";
+            pool.StrConnStr = ConnStr(port) + ";Connect Timeout=2";
             Assert.Throws<SqlException>(() => pool.BorrowDBConn());
             pool.StrConnStr = connStr;
             pool.ReturnDBConn(held);
