@@ -15,13 +15,21 @@ namespace objectPool
             SqlConnection connection = poolObj.BorrowDBConn();
             string sql = @"SELECT AddressID, AddressLine1, AddressLine2, City, StateProvinceID, PostalCode, rowguid, ModifiedDate FROM Person.Address";
             SqlCommand cmd = new SqlCommand(sql, connection);
-            SqlDataReader reader = cmd.ExecuteReader();
-            while (reader.Read())
+            try
             {
-                Console.Write(reader[0]);
+                using (SqlDataReader reader = cmd.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        Console.Write(reader[0]);
+                    }
+                }
             }
-            // Return the connection so a later borrow can reuse it instead of opening a new one.
-            poolObj.ReturnDBConn(connection);
+            finally
+            {
+                // Return the connection so a later borrow can reuse it instead of opening a new one.
+                poolObj.ReturnDBConn(connection);
+            }
             Console.Read();
         }
     }

@@ -47,7 +47,7 @@ namespace objectPool
             //清理空闲对象 每60秒执行一次
             t.Interval = CLEANINTERVAL;
             t.Enabled = true;
-            // Each pass removes and expires idle objects whose age in ticks exceeds CLEANINTERVAL;
+            // Each pass removes and expires objects idle longer than CLEANINTERVAL milliseconds;
             // borrowed objects are never touched.
             t.Elapsed += delegate (object sender, System.Timers.ElapsedEventArgs e)
             {
@@ -62,7 +62,7 @@ namespace objectPool
                         foreach (object key in new ArrayList(objUnLocked.Keys))
                         {
                             T t1 = (T)key;
-                            if (!((curr_nano - (long)objUnLocked[t1]) <= CLEANINTERVAL))
+                            if (!((curr_nano - (long)objUnLocked[t1]) <= CLEANINTERVAL * TimeSpan.TicksPerMillisecond))
                             {
                                 //重连失效
                                 objUnLocked.Remove(t1);
@@ -94,7 +94,7 @@ namespace objectPool
                 try
                 {
                     ///从空闲对象中选择一个可用对象
-                    foreach (DictionaryEntry de in objUnLocked)
+                    foreach (DictionaryEntry de in new Hashtable(objUnLocked))
                     {
                         t1 = (T)de.Key;
                         // Only the first object that passes validation is handed out; invalid ones
@@ -104,8 +104,8 @@ namespace objectPool
                             objUnLocked.Remove(t1);
                             //放入繁忙对象
                             objLocked.Add(t1, curr_nano);
-                            // Returning straight after Remove avoids the enumerator's next step
-                            // over the modified table.
+                            // The scan runs over a copy, so removing entries from the table never
+                            // breaks it.
                             return t1;
                         }
                         else

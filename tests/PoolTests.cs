@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
@@ -34,8 +35,10 @@ namespace objectPool.Tests
             Console.SetOut(output);
             typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] });
             Assert.Equal("123", output.ToString());
-            // Main returns its connection with the reader still open: take it out of the pool.
-            pool.BorrowDBConn().Close();
+            // Main closes its reader, so the connection it returned runs the next command.
+            SqlConnection conn = pool.BorrowDBConn();
+            new SqlCommand(Sql, conn).ExecuteReader().Close();
+            pool.ReturnDBConn(conn);
         }
 
         [Fact]
@@ -91,15 +94,21 @@ namespace objectPool.Tests
         public void TimerExpiresIdleConnection()
         {
             SqlConnection conn = pool.BorrowDBConn();
+            SqlConnection fresh = pool.BorrowDBConn();
             pool.ReturnDBConn(conn);
+            pool.ReturnDBConn(fresh);
+            // Date conn's return back past the 60-second limit; fresh stays under it.
+            var idle = (Hashtable)typeof(objectPool<SqlConnection>).GetField("objUnLocked", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            idle[conn] = DateTime.Now.AddSeconds(-61).Ticks;
             DateTime end = DateTime.Now.AddSeconds(75);
             while (conn.State != ConnectionState.Closed && DateTime.Now < end)
             {
                 Thread.Sleep(100);
             }
             Assert.Equal(ConnectionState.Closed, conn.State);
+            Assert.Equal(ConnectionState.Open, fresh.State);
             SqlConnection next = pool.BorrowDBConn();
-            Assert.NotSame(conn, next);
+            Assert.Same(fresh, next);
             pool.ReturnDBConn(next);
         }
     }
