@@ -94,9 +94,9 @@ namespace objectPool
                 try
                 {
                     ///从空闲对象中选择一个可用对象
-                    foreach (DictionaryEntry de in new Hashtable(objUnLocked))
+                    foreach (object key in new ArrayList(objUnLocked.Keys))
                     {
-                        t1 = (T)de.Key;
+                        t1 = (T)key;
                         // Only the first object that passes validation is handed out; invalid ones
                         // are dropped and expired along the way.
                         if (ValiDate(t1))
@@ -104,8 +104,8 @@ namespace objectPool
                             objUnLocked.Remove(t1);
                             //放入繁忙对象
                             objLocked.Add(t1, curr_nano);
-                            // The scan runs over a copy, so removing entries from the table never
-                            // breaks it.
+                            // The scan runs over a copy of the keys, so removing entries from the
+                            // table never breaks it.
                             return t1;
                         }
                         else
