@@ -53,16 +53,16 @@ namespace objectPool
             {
                 lock (this)
                 {
-                    long curr_nano = 0;
+                    long curr_ticks = 0;
                     try
                     {
-                        curr_nano = DateTime.Now.Ticks;
+                        curr_ticks = DateTime.Now.Ticks;
                         // Iterate over a copy of the keys, because removing from a Hashtable while
                         // enumerating it directly would throw.
                         foreach (object key in new ArrayList(objUnLocked.Keys))
                         {
                             T t1 = (T)key;
-                            if (!((curr_nano - (long)objUnLocked[t1]) <= CLEANINTERVAL * TimeSpan.TicksPerMillisecond))
+                            if (!((curr_ticks - (long)objUnLocked[t1]) <= CLEANINTERVAL * TimeSpan.TicksPerMillisecond))
                             {
                                 //重连失效
                                 objUnLocked.Remove(t1);
@@ -85,8 +85,8 @@ namespace objectPool
         {
             // One timestamp is used both for the last check-out and for the borrowed object's
             // entry.
-            long curr_nano = DateTime.Now.Ticks;
-            longLastCheckOut = curr_nano;
+            long curr_ticks = DateTime.Now.Ticks;
+            longLastCheckOut = curr_ticks;
             T t1;
             // Holding the lock keeps two callers from taking the same idle object.
             lock (this)
@@ -103,7 +103,7 @@ namespace objectPool
                         {
                             objUnLocked.Remove(t1);
                             //放入繁忙对象
-                            objLocked.Add(t1, curr_nano);
+                            objLocked.Add(t1, curr_ticks);
                             // The scan runs over a copy of the keys, so removing entries from the
                             // table never breaks it.
                             return t1;
@@ -124,7 +124,7 @@ namespace objectPool
                 //没有可用对象 创建对象
                 t1 = Create();
                 //放入繁忙对象
-                objLocked.Add(t1, curr_nano);
+                objLocked.Add(t1, curr_ticks);
             }
             // If no idle object was valid, or the scan threw, a new object is created and marked
             // busy.
