@@ -41,7 +41,7 @@ namespace objectPool
         /// </summary>
         /// <param name="t">数据库连接</param>
         /// <returns>可用true/不可用false</returns>
-        protected override bool ValiDate(SqlConnection t)
+        protected override bool Validate(SqlConnection t)
         {
             try
             {

@@ -26,7 +26,7 @@ namespace objectPool
         /// <summary>
         /// 抽象方法-验证对象可用性
         /// </summary>
-        protected abstract bool ValiDate(T t);
+        protected abstract bool Validate(T t);
         /// <summary>
         /// 抽象方法-使对象失效
         /// </summary>
@@ -99,7 +99,7 @@ namespace objectPool
                         t1 = (T)key;
                         // Only the first object that passes validation is handed out; invalid ones
                         // are dropped and expired along the way.
-                        if (ValiDate(t1))
+                        if (Validate(t1))
                         {
                             objUnLocked.Remove(t1);
                             //放入繁忙对象
