@@ -62,7 +62,7 @@ namespace objectPool
                         foreach (object key in new ArrayList(objUnLocked.Keys))
                         {
                             T t1 = (T)key;
-                            if (!((curr_ticks - (long)objUnLocked[t1]) <= CLEANINTERVAL * TimeSpan.TicksPerMillisecond))
+                            if (curr_ticks - (long)objUnLocked[t1] > CLEANINTERVAL * TimeSpan.TicksPerMillisecond)
                             {
                                 //重连失效
                                 objUnLocked.Remove(t1);
